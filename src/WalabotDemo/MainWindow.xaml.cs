@@ -771,6 +771,10 @@ namespace WalabotDemo
                 useMTI = chkMTI.IsChecked.Value;
             }
             );
+            if (!inputValid)
+            {
+                return;
+            }
 
             sw = new Stopwatch();
             sw.Start();
@@ -1428,6 +1432,10 @@ namespace WalabotDemo
                 }
             }
             );
+            if (!inputValid)
+            {
+                return;
+            }
             lastError = ExToRVal(() => { walabotAPI.SetProfile(APP_PROFILE.PROF_SENSOR_NARROW); });
 
             var Arena_X_Error = ExToRVal(() => { walabotAPI.SetArenaR(Rmin, RMax, RRes); });

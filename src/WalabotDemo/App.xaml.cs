@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WalabotDemo
+{
+    public partial class App : Application
+    {
+    }
+}
