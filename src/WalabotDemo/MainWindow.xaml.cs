@@ -144,6 +144,7 @@ namespace WalabotDemo
             {
                 MessageBox.Show("This app is already running!");
                 this.Close();
+                Environment.Exit(0);
             }
 
             InitializeComponent();
@@ -1743,23 +1744,29 @@ namespace WalabotDemo
                                     return;
                                 }
 
-                                if (!graphs.ContainsKey(antennaPairInfos[i].title))
+                                lock (graphs)
                                 {
-                                    var tempGraph = new graphData();
+                                    if (!graphs.ContainsKey(antennaPairInfos[i].title))
+                                    {
+                                        var tempGraph = new graphData();
 
-                                    tempGraph.timeAxis = timeAxis;
-                                    tempGraph.leakage = data;
+                                        tempGraph.timeAxis = timeAxis;
+                                        tempGraph.leakage = data;
 
-                                    graphs[antennaPairInfos[i].title] = tempGraph;
+                                        graphs[antennaPairInfos[i].title] = tempGraph;
+                                    }
+
+                                    var diff = data.Zip(graphs[antennaPairInfos[i].title].leakage, (d, l) => d - l).ToArray();
+                                    graphs[antennaPairInfos[i].title].data = diff;
                                 }
-
-                                var diff = data.Zip(graphs[antennaPairInfos[i].title].leakage, (d, l) => d - l).ToArray();
-                                graphs[antennaPairInfos[i].title].data = diff;
                             }
                         }
                         else
                         {
-                            graphs.Remove(antennaPairInfos[i].title);
+                            lock (graphs)
+                            {
+                                graphs.Remove(antennaPairInfos[i].title);
+                            }
                         }
                     }
 
@@ -1772,57 +1779,60 @@ namespace WalabotDemo
 
                     this.Dispatcher.InvokeAsync(() =>
                     {
-                        if (graphs.Count == 0)
+                        lock (graphs)
                         {
-                            UpdateStatusTab();
-                            return;
-                        }
-
-                        var h = rawSignalsCanvas.ActualHeight;
-                        var w = rawSignalsCanvas.ActualWidth;
-                        rawSignalsCanvas.Children.Clear();
-                        for (int i = 0; i < graphs.Count; ++i)
-                        {
-                            var points = new PointCollection(graphs.ElementAt(i).Value.data.Length);
-                            for (int j = 0; j < (graphs.ElementAt(i).Value.data.Length); ++j)
+                            if (graphs.Count == 0)
                             {
-                                points.Add(new System.Windows.Point(w / (graphs.ElementAt(i).Value.data.Length) * j, h / 2 - (graphs.ElementAt(i).Value.data[j] * 1500)));
+                                UpdateStatusTab();
+                                return;
                             }
 
-                            var polyline = new Polyline();
-                            polyline.StrokeThickness = 1;
+                            var h = rawSignalsCanvas.ActualHeight;
+                            var w = rawSignalsCanvas.ActualWidth;
+                            rawSignalsCanvas.Children.Clear();
+                            for (int i = 0; i < graphs.Count; ++i)
+                            {
+                                var points = new PointCollection(graphs.ElementAt(i).Value.data.Length);
+                                for (int j = 0; j < (graphs.ElementAt(i).Value.data.Length); ++j)
+                                {
+                                    points.Add(new System.Windows.Point(w / (graphs.ElementAt(i).Value.data.Length) * j, h / 2 - (graphs.ElementAt(i).Value.data[j] * 1500)));
+                                }
 
-                            polyline.Stroke = colors[i % colors.Length];
-                            polyline.Points = points;
+                                var polyline = new Polyline();
+                                polyline.StrokeThickness = 1;
 
-                            rawSignalsCanvas.Children.Add(polyline);
-                        }
+                                polyline.Stroke = colors[i % colors.Length];
+                                polyline.Points = points;
 
-                        int xAxisDivideCount = 7;
-                        for (int j = 0; j < xAxisDivideCount; ++j)
-                        {
-                            Line line = new Line();
-                            line.X1 = w / (xAxisDivideCount - 1) * j;
-                            line.X2 = w / (xAxisDivideCount - 1) * j;
-                            line.Y1 = h;
-                            line.Y2 = h - 10;
+                                rawSignalsCanvas.Children.Add(polyline);
+                            }
 
-                            line.StrokeThickness = 2;
+                            int xAxisDivideCount = 7;
+                            for (int j = 0; j < xAxisDivideCount; ++j)
+                            {
+                                Line line = new Line();
+                                line.X1 = w / (xAxisDivideCount - 1) * j;
+                                line.X2 = w / (xAxisDivideCount - 1) * j;
+                                line.Y1 = h;
+                                line.Y2 = h - 10;
 
-                            line.Stroke = Brushes.White;
+                                line.StrokeThickness = 2;
 
-                            rawSignalsCanvas.Children.Add(line);
+                                line.Stroke = Brushes.White;
 
-                            TextBlock timeAxisPoints = new TextBlock();
+                                rawSignalsCanvas.Children.Add(line);
 
-                            timeAxisPoints.Text = String.Format("{0:0.###e+00}", graphs.First().Value.timeAxis[j * ((graphs.First().Value.data.Length - 1) / xAxisDivideCount)]); // GETTING THE CORRECT INDEX
-                            timeAxisPoints.Foreground = Brushes.White;
-                            timeAxisPoints.FontSize = 9;
+                                TextBlock timeAxisPoints = new TextBlock();
 
-                            rawSignalsCanvas.Children.Add(timeAxisPoints);
+                                timeAxisPoints.Text = String.Format("{0:0.###e+00}", graphs.First().Value.timeAxis[j * ((graphs.First().Value.data.Length - 1) / xAxisDivideCount)]); // GETTING THE CORRECT INDEX
+                                timeAxisPoints.Foreground = Brushes.White;
+                                timeAxisPoints.FontSize = 9;
 
-                            Canvas.SetLeft(timeAxisPoints, ((w / (xAxisDivideCount - 1) * j) - 10));
-                            Canvas.SetTop(timeAxisPoints, h - 25);
+                                rawSignalsCanvas.Children.Add(timeAxisPoints);
+
+                                Canvas.SetLeft(timeAxisPoints, ((w / (xAxisDivideCount - 1) * j) - 10));
+                                Canvas.SetTop(timeAxisPoints, h - 25);
+                            }
                         }
                     });
                 }
