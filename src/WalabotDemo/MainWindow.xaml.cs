@@ -37,15 +37,11 @@ namespace WalabotDemo
 
             if (isConnected)
             {
-                BrushConverter conv = new BrushConverter();
-                var blackBrush = (Brush)conv.ConvertFrom("Red");
                 connectionLight.Fill = new SolidColorBrush(Colors.Green);
 
             }
             else
             {
-                BrushConverter conv = new BrushConverter();
-                var blackBrush = (Brush)conv.ConvertFrom("Green");
                 connectionLight.Fill = new SolidColorBrush(Colors.Red);
             }
         }
