@@ -792,13 +792,13 @@ namespace WalabotDemo
                 return;
             }
 
-            var Arena_X_Error = ExToRVal(() => { walabotAPI.SetArenaR(Rmin, RMax, RRes); });
-            var Arena_Y_Error = ExToRVal(() => { walabotAPI.SetArenaTheta(Tmin, TMax, TRes); });
-            var Arena_Z_Error = ExToRVal(() => { walabotAPI.SetArenaPhi(Pmin, PMax, PRes); });
+            var Arena_R_Error = ExToRVal(() => { walabotAPI.SetArenaR(Rmin, RMax, RRes); });
+            var Arena_Theta_Error = ExToRVal(() => { walabotAPI.SetArenaTheta(Tmin, TMax, TRes); });
+            var Arena_Phi_Error = ExToRVal(() => { walabotAPI.SetArenaPhi(Pmin, PMax, PRes); });
 
-            if (Arena_X_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
-                Arena_Y_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
-                Arena_Z_Error != WALABOT_RESULT.WALABOT_SUCCESS)
+            if (Arena_R_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
+                Arena_Theta_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
+                Arena_Phi_Error != WALABOT_RESULT.WALABOT_SUCCESS)
             {
                 UpdateStatusTab();
                 MessageBox.Show("Error occur, please try different arena size", "ERROR", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1435,13 +1435,13 @@ namespace WalabotDemo
             }
             lastError = ExToRVal(() => { walabotAPI.SetProfile(APP_PROFILE.PROF_SENSOR_NARROW); });
 
-            var Arena_X_Error = ExToRVal(() => { walabotAPI.SetArenaR(Rmin, RMax, RRes); });
-            var Arena_Y_Error = ExToRVal(() => { walabotAPI.SetArenaTheta(Tmin, TMax, TRes); });
-            var Arena_Z_Error = ExToRVal(() => { walabotAPI.SetArenaPhi(Pmin, PMax, PRes); });
+            var Arena_R_Error = ExToRVal(() => { walabotAPI.SetArenaR(Rmin, RMax, RRes); });
+            var Arena_Theta_Error = ExToRVal(() => { walabotAPI.SetArenaTheta(Tmin, TMax, TRes); });
+            var Arena_Phi_Error = ExToRVal(() => { walabotAPI.SetArenaPhi(Pmin, PMax, PRes); });
 
-            if (Arena_X_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
-                Arena_Y_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
-                Arena_Z_Error != WALABOT_RESULT.WALABOT_SUCCESS)
+            if (Arena_R_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
+                Arena_Theta_Error != WALABOT_RESULT.WALABOT_SUCCESS ||
+                Arena_Phi_Error != WALABOT_RESULT.WALABOT_SUCCESS)
             {
                 UpdateStatusTab();
                 MessageBox.Show("Error occur, please try different arena size", "ERROR", MessageBoxButton.OK, MessageBoxImage.Warning);
