@@ -1579,8 +1579,8 @@ namespace WalabotDemo
                         breathingCanvas.Children.Add(polyline);
 
                         Line line = new Line();
-                        line.X1 = (breathingCanvas.ActualWidth / 200) * pointIndex;
-                        line.X2 = (breathingCanvas.ActualWidth / 200) * pointIndex;
+                        line.X1 = (breathingCanvas.ActualWidth / powerValues.Length) * pointIndex;
+                        line.X2 = (breathingCanvas.ActualWidth / powerValues.Length) * pointIndex;
                         line.Y1 = 0;
                         line.Y2 = breathingCanvas.ActualHeight;
 
