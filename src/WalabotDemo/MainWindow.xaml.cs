@@ -406,9 +406,9 @@ namespace WalabotDemo
 
         string VideoDurationCalc(MediaElement video)
         {
-            int durHours = (int)video.NaturalDuration.TimeSpan.TotalSeconds;
-            int M = durHours / 60;
-            int S = durHours % 60;
+            int durSeconds = (int)video.NaturalDuration.TimeSpan.TotalSeconds;
+            int M = durSeconds / 60;
+            int S = durSeconds % 60;
 
             return " (" + M + ":" + S + ")";
         }
