@@ -287,17 +287,15 @@ namespace WalabotDemo
             string keyName = "FirstUsage";
             string keySubName = "WalabotDemo";
 
-            RegistryKey rk_software_key, rk_WalabotDemo_key;
-            rk_software_key = Registry.CurrentUser.OpenSubKey(@"Software\" + keySubName, true);
-            if (rk_software_key == null) //if the folder is not exits 
+            RegistryKey rk_WalabotDemo_key;
+            rk_WalabotDemo_key = Registry.CurrentUser.OpenSubKey(@"Software\" + keySubName, true);
+            if (rk_WalabotDemo_key == null) //if the folder is not exits 
             {
-                rk_software_key = Registry.CurrentUser.CreateSubKey(@"Software\" + keySubName); //create the folder
+                rk_WalabotDemo_key = Registry.CurrentUser.CreateSubKey(@"Software\" + keySubName); //create the folder
             }
 
 
-            rk_WalabotDemo_key = rk_software_key.OpenSubKey(keySubName);
-
-            object checkVal = rk_software_key.GetValue(keyName); // reading the value of the key 
+            object checkVal = rk_WalabotDemo_key.GetValue(keyName); // reading the value of the key 
 
             if (checkVal == null)
 
@@ -305,7 +303,7 @@ namespace WalabotDemo
 
             else if (checkVal is Boolean) // if the key exist but its type is Boolean delete it
             {
-                rk_software_key.DeleteSubKey(keyName);
+                rk_WalabotDemo_key.DeleteSubKey(keyName);
                 MessageBox.Show("An error occurred, app is closing -> please try to run the app again");
                 this.Close();
                 return true;
@@ -2039,9 +2037,9 @@ namespace WalabotDemo
                 string keyName = "FirstUsage";
                 string keySubName = "WalabotDemo";
 
-                RegistryKey rk_software_key;
-                rk_software_key = Registry.CurrentUser.OpenSubKey(@"Software\" + keySubName, true);
-                rk_software_key.SetValue(keyName, "0");
+                RegistryKey rk_WalabotDemo_key;
+                rk_WalabotDemo_key = Registry.CurrentUser.OpenSubKey(@"Software\" + keySubName, true);
+                rk_WalabotDemo_key.SetValue(keyName, "0");
 
                 // Show slider progress
                 DemoVideo.DorrotorMediaPlayer.sliProgress.Visibility = Visibility.Visible;
@@ -2087,7 +2085,6 @@ namespace WalabotDemo
                     RegistryKey rk_software_key;
                     RegistryKey rk_WalabotDemo_key;
 
-                    rk_WalabotDemo_key = Registry.CurrentUser.OpenSubKey(@"Software\" + keySubName, true);
                     rk_software_key = Registry.CurrentUser.OpenSubKey(@"Software", true);
                     rk_software_key.CreateSubKey(keySubName);
                     rk_WalabotDemo_key = rk_software_key.OpenSubKey(keySubName, true);
