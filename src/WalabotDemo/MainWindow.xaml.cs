@@ -1723,12 +1723,10 @@ namespace WalabotDemo
                             {
                                 double[] timeAxis = null;
                                 double[] data = { };
-                                int numPhasors = 0;
 
                                 lastError = ExToRVal(() =>
                                 {
                                      data = walabotAPI.GetSignal(antennaPairInfos[i].pair.txAntenna, antennaPairInfos[i].pair.rxAntenna, ref timeAxis);
-                                     numPhasors = data.Length;
                                 });
 
                                 if (lastError != WALABOT_RESULT.WALABOT_SUCCESS)
